@@ -496,6 +496,26 @@ namespace AudioProcessor
       };
     }
 
+    /// <summary>
+    /// A light check that the file starts with a full version 2 header; false, not an exception,
+    /// for anything else. Load still checks the data sections.
+    /// </summary>
+    public static bool ValidateCache(string cacheFilePath)
+    {
+      try
+      {
+        using var fs = new FileStream(cacheFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        Span<byte> buffer = stackalloc byte[256];
+        fs.ReadExactly(buffer);
+        return buffer[..4].SequenceEqual(WaveformCacheHeader.MagicBytesExpected)
+          && BinaryPrimitives.ReadUInt32LittleEndian(buffer[4..8]) == 2;
+      }
+      catch (IOException)
+      {
+        return false;
+      }
+    }
+
     private static void EnsureSectionInFile(long fileLength, ulong offset, uint count, string sectionName)
     {
       // A negative length is clamped to zero so the unsigned subtraction below cannot wrap.
@@ -664,7 +684,7 @@ namespace AudioProcessor
             MidResCount = (uint)data.MidRes.Length,
             MidResOffset = 256 + (uint)(data.HiRes.Length * 4),
 
-            LowResMillisPerPixel = (float)resolutions.LowResMillisecondsPerPixel,
+            LowResMillisPerPixel = (float)data.ActualLowResMsPerPixel,
             LowResCount = (uint)data.LowRes.Length,
             LowResOffset = 256 + (uint)((data.HiRes.Length + data.MidRes.Length) * 4),
 

@@ -35,6 +35,7 @@ internal sealed class MpvSlot : IDisposable
     /// the END_FILE event and the eof-reached property can report one ending.
     /// </summary>
     private bool _eofReported;                   // guards against repeating the EOF signal
+    private volatile bool _fileStarted;          // the file of the pending load has started (start-file event seen)
 
     private readonly ManualResetEventSlim _fileLoaded = new(false);
     private readonly ManualResetEventSlim _fileEnded = new(false);
@@ -234,6 +235,7 @@ internal sealed class MpvSlot : IDisposable
         // could end the wait at once.
         _fileLoaded.Reset();
         _fileEnded.Reset();
+        _fileStarted = false;
         DurationSeconds = -1;
         Fps = 0;
         Width = 0;
@@ -416,6 +418,10 @@ internal sealed class MpvSlot : IDisposable
                 case MPV_EVENT_SHUTDOWN:
                     return;
 
+                case MPV_EVENT_START_FILE:
+                    _fileStarted = true;
+                    break;
+
                 case MPV_EVENT_FILE_LOADED:
                     _fileLoaded.Set();
                     break;
@@ -442,8 +448,9 @@ internal sealed class MpvSlot : IDisposable
                     }
                     else
                     {
-                        // Stop, quit or redirect only wakes a pending load; it raises no event.
-                        _fileEnded.Set();
+                        // Stop, quit or redirect only wakes a pending load; it raises no event. The
+                        // stop of a replaced file comes before the new file starts and wakes nothing.
+                        if (_fileStarted) _fileEnded.Set();
                     }
                     break;
                 }
