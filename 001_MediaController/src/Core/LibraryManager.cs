@@ -379,10 +379,11 @@ namespace MediaController.Core
         private static bool IsLibraryFile(string path)
         {
             var ext = Path.GetExtension(path).ToLowerInvariant();
-            // Allows extensionless names so Linux libraries with a version after .so, whose
-            // extension is the last number, are not rejected; a numeric suffix like ".59" gives
-            // ext ".59" and is rejected.
-            return ext == ".dylib" || ext == ".dll" || ext == ".so" || string.IsNullOrEmpty(ext);
+            // Linux libraries carry their version after .so (libavcodec.so.61, the name
+            // FFmpeg.AutoGen loads), so their extension is the last number; those are accepted
+            // through the ".so." in the name.
+            return ext == ".dylib" || ext == ".dll" || ext == ".so" || string.IsNullOrEmpty(ext) ||
+                   Path.GetFileName(path).Contains(".so.", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -24,8 +24,9 @@ namespace MediaController.Processing.LTC
             int queueSize = (sampleRate / fps) * 8;
 
             // Example: 48000 Hz at 30 fps gives 1600 * 8 = 12,800. The division is integer, and an
-            // fps of 0 throws DivideByZeroException.
-            _decoder = LTCNative.ltc_decoder_create(sampleRate, queueSize);
+            // fps of 0 throws DivideByZeroException. libltc takes audio samples per video frame
+            // (1600 here) to decode the first frame of a sequence.
+            _decoder = LTCNative.ltc_decoder_create(sampleRate / fps, queueSize);
             if (_decoder == nint.Zero)
             {
                 throw new InvalidOperationException("Failed to create LTC decoder");

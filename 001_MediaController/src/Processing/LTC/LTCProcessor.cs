@@ -110,96 +110,13 @@ public class LTCProcessor
 
                 while (decoder.TryReadFrame(out var timecode, out var seconds))
                 {
-                    // The first three decoded frames are held back so their timestamps can be
-                    // checked together before they seed the first region; after that every frame
-                    // goes through the loop below.
-                    if (!frameBuffer.Processed && frameBuffer.Frames.Count < 3)
-                    {
-                        frameBuffer.Frames.Add(new InitialFrameBuffer.FrameInfo 
-                        { 
-                            Seconds = seconds, 
-                            Timecode = timecode 
-                        });
-
-                        if (frameBuffer.Frames.Count == 3)
-                        {
-                            ProcessInitialFrames(frameBuffer, frames, ref currentRegion, ref prevTimecode, channelIndex);
-                            frameBuffer.Processed = true;
-                        }
-                    }
-                    else
-                    {
-                        // Keyed by timestamp, so a frame decoded at a timestamp already present
-                        // replaces the earlier entry.
-                        frames[seconds] = timecode;
-
-                        if (currentRegion == null)
-                        {
-                            currentRegion = new LTCRegion
-                            {
-                                FrameRate = timecode.Frame + 1,
-                                RegionStartSec = seconds,
-                                RegionStartTimecode = timecode.ToString(),
-                                RegionEndSec = seconds,
-                                RegionEndTimecode = timecode.ToString(),
-                                RegionFrames = 1,
-                                DropFrameFrames = timecode.DropFrame ? 1 : 0,
-                                StripedAudioChannel = channelIndex
-                            };
-                        }
-                        else if (prevTimecode.HasValue && IsConsecutive(prevTimecode.Value, timecode, currentRegion.FrameRate))
-                        {
-                            currentRegion.RegionEndSec = seconds;
-                            currentRegion.RegionEndTimecode = timecode.ToString();
-                            currentRegion.RegionFrames++;
-                            if (timecode.DropFrame)
-                                currentRegion.DropFrameFrames++;
-                            
-                            // Raising FrameRate here lets the wrap check in IsConsecutive use the
-                            // highest frame number seen so far as the last frame of a second.
-                            if (timecode.Frame >= currentRegion.FrameRate)
-                                currentRegion.FrameRate = timecode.Frame + 1;
-                        }
-                        else
-                        {
-                            // Any break in the sequence ends the current region and starts a new
-                            // one at this frame; a region is never reopened.
-                            regions.Add(currentRegion);
-                            currentRegion = new LTCRegion
-                            {
-                                FrameRate = timecode.Frame + 1,
-                                RegionStartSec = seconds,
-                                RegionStartTimecode = timecode.ToString(),
-                                RegionEndSec = seconds,
-                                RegionEndTimecode = timecode.ToString(),
-                                RegionFrames = 1,
-                                DropFrameFrames = timecode.DropFrame ? 1 : 0,
-                                StripedAudioChannel = channelIndex
-                            };
-                        }
-
-                        prevTimecode = timecode;
-                    }
+                    AddDecodedFrame(timecode, seconds, frameBuffer, frames, regions, ref currentRegion, ref prevTimecode, channelIndex);
                 }
 
                 sampleOffset += samplesRead;
             }
 
-            // The last open region is only stored here, once the file has been read to the end.
-            if (currentRegion != null)
-            {
-                regions.Add(currentRegion);
-            }
-
-            _debugLogger?.LogStep("LTC", $"Found {frames.Count} LTC frames in {regions.Count} region(s)");
-
-            // Both files are written only when at least one frame was decoded; otherwise the
-            // output folder stays empty.
-            if (frames.Count > 0)
-            {
-                await WriteTimecodeJsonAsync(Path.Combine(ltcOutputPath, "timecode.json"), frames);
-                await WriteRegionsJsonAsync(Path.Combine(ltcOutputPath, "regions.json"), regions);
-            }
+            await FinishChannelAsync(ltcOutputPath, frames, regions, currentRegion);
             
             _progressReporter?.ReportOperation(sourcePath, $"LTC detection complete on {channelName}", -1);
         }
@@ -210,7 +127,119 @@ public class LTCProcessor
         }
     }
 
-    private byte[] ConvertToUInt8Samples(byte[] buffer, int sampleCount, WaveFormat format)
+    /// <summary>
+    /// Adds one decoded frame to the channel's frames and regions. Shared by the WAV pass here and
+    /// StreamingLTCProcessor, which feed frames in decode order.
+    /// </summary>
+    internal void AddDecodedFrame(
+        SMPTETimecode timecode,
+        double seconds,
+        InitialFrameBuffer frameBuffer,
+        Dictionary<double, SMPTETimecode> frames,
+        List<LTCRegion> regions,
+        ref LTCRegion? currentRegion,
+        ref SMPTETimecode? prevTimecode,
+        int channelIndex)
+    {
+        // The first three decoded frames are held back so their timestamps can be
+        // checked together before they seed the first region; after that every frame
+        // goes through the branch below.
+        if (!frameBuffer.Processed && frameBuffer.Frames.Count < 3)
+        {
+            frameBuffer.Frames.Add(new InitialFrameBuffer.FrameInfo 
+            { 
+                Seconds = seconds, 
+                Timecode = timecode 
+            });
+
+            if (frameBuffer.Frames.Count == 3)
+            {
+                ProcessInitialFrames(frameBuffer, frames, ref currentRegion, ref prevTimecode, channelIndex);
+                frameBuffer.Processed = true;
+            }
+        }
+        else
+        {
+            // Keyed by timestamp, so a frame decoded at a timestamp already present
+            // replaces the earlier entry.
+            frames[seconds] = timecode;
+
+            if (currentRegion == null)
+            {
+                currentRegion = new LTCRegion
+                {
+                    FrameRate = timecode.Frame + 1,
+                    RegionStartSec = seconds,
+                    RegionStartTimecode = timecode.ToString(),
+                    RegionEndSec = seconds,
+                    RegionEndTimecode = timecode.ToString(),
+                    RegionFrames = 1,
+                    DropFrameFrames = timecode.DropFrame ? 1 : 0,
+                    StripedAudioChannel = channelIndex
+                };
+            }
+            else if (prevTimecode.HasValue && IsConsecutive(prevTimecode.Value, timecode, currentRegion.FrameRate))
+            {
+                currentRegion.RegionEndSec = seconds;
+                currentRegion.RegionEndTimecode = timecode.ToString();
+                currentRegion.RegionFrames++;
+                if (timecode.DropFrame)
+                    currentRegion.DropFrameFrames++;
+                
+                // Raising FrameRate here lets the wrap check in IsConsecutive use the
+                // highest frame number seen so far as the last frame of a second.
+                if (timecode.Frame >= currentRegion.FrameRate)
+                    currentRegion.FrameRate = timecode.Frame + 1;
+            }
+            else
+            {
+                // Any break in the sequence ends the current region and starts a new
+                // one at this frame; a region is never reopened.
+                regions.Add(currentRegion);
+                currentRegion = new LTCRegion
+                {
+                    FrameRate = timecode.Frame + 1,
+                    RegionStartSec = seconds,
+                    RegionStartTimecode = timecode.ToString(),
+                    RegionEndSec = seconds,
+                    RegionEndTimecode = timecode.ToString(),
+                    RegionFrames = 1,
+                    DropFrameFrames = timecode.DropFrame ? 1 : 0,
+                    StripedAudioChannel = channelIndex
+                };
+            }
+
+            prevTimecode = timecode;
+        }
+    }
+
+    /// <summary>
+    /// Closes the channel's last region and writes timecode.json and regions.json into ltcOutputPath.
+    /// </summary>
+    internal async Task FinishChannelAsync(
+        string ltcOutputPath,
+        Dictionary<double, SMPTETimecode> frames,
+        List<LTCRegion> regions,
+        LTCRegion? currentRegion)
+    {
+        // The last open region is only stored here, once the file has been read to the end.
+        if (currentRegion != null)
+        {
+            regions.Add(currentRegion);
+        }
+
+        _debugLogger?.LogStep("LTC", $"Found {frames.Count} LTC frames in {regions.Count} region(s)");
+
+        // Both files are written only when at least one frame was decoded; otherwise the
+        // output folder stays empty.
+        if (frames.Count > 0)
+        {
+            await WriteTimecodeJsonAsync(Path.Combine(ltcOutputPath, "timecode.json"), frames);
+            await WriteRegionsJsonAsync(Path.Combine(ltcOutputPath, "regions.json"), regions);
+        }
+    }
+
+    internal byte[] ConvertToUInt8Samples(byte[] buffer, int sampleCount, WaveFormat format)
     {
         var samples = new byte[sampleCount];
 

@@ -64,7 +64,15 @@ namespace MediaController.Processing.Video
                     string hwAccel = DetectHardwareAcceleration();
                     _debugLogger?.LogStep("VIDEO", $"Hardware acceleration: {hwAccel}", null);
 
-                    _debugLogger?.LogStep("VIDEO", "Proxy generation placeholder - needs full implementation", null);
+                    // Like the stream check, the encode runs under the FormatContext lock.
+                    await FFmpegConcurrency.ExecuteWithLockAsync(
+                        FFmpegOperationType.FormatContext,
+                        async () =>
+                        {
+                            return await Task.FromResult(GenerateProxyUnsafe(inputPath, outputPath, targetHeight, crf, preset, hwAccel));
+                        });
+
+                    _debugLogger?.LogStep("VIDEO", "Proxy written", outputPath);
                     _progressReporter?.ReportOperation(inputPath, "Video proxy complete");
                 }
                 catch (Exception ex)
