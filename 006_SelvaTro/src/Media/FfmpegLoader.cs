@@ -27,9 +27,10 @@ internal static class FfmpegLoader
         string? libraryDirectory = null;
         foreach (var candidate in ProbeDirectories())
         {
-            // The probe checks only for this one file name, so libraries with a different version
-            // suffix are not found.
-            if (File.Exists(Path.Combine(candidate, "avcodec-61.dll")))
+            // The probe looks for libavcodec 61 under the platform's own file name, so libraries with
+            // a different version suffix are not found.
+            if (File.Exists(Path.Combine(candidate, OperatingSystem.IsWindows() ? "avcodec-61.dll"
+                    : OperatingSystem.IsMacOS() ? "libavcodec.61.dylib" : "libavcodec.so.61")))
             {
                 libraryDirectory = candidate;
                 break;

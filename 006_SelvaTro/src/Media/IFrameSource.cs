@@ -9,7 +9,7 @@ public enum FetchMode
     /// <summary>Frame whose [ts, ts + duration) contains t. Used for the source video.</summary>
     Strict,
     /// <summary>First frame decoded after seeking to the keyframe at/just before t (approximate seek).</summary>
-    Keyframe,
+    NearestKeyframe,
     /// <summary>First frame at/after a small tolerance before t. Tolerant; avoid for source frames.</summary>
     Relaxed,
 }
