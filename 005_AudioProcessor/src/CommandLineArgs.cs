@@ -171,10 +171,6 @@ namespace AudioProcessor
           }
           break;
         case OperatingMode.Render:
-          if (!OutputJSON && string.IsNullOrEmpty(OutputPNGDirectory))
-          {
-            return "Render mode needs --json and/or --png-dir";
-          }
           if (RenderStart < 0 || RenderLength < 0)
           {
             return "--start and --length must not be negative";

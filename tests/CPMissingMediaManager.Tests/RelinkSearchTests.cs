@@ -222,7 +222,7 @@ public sealed class RelinkSearchTests : IDisposable
     [Theory]
     [InlineData(null)]
     [InlineData("{\"output_path\": \"out.json\", \"files\": [")]
-    public void MissingOrUnreadableRequest_ExitsNonZeroWithAMessage(string? requestText)
+    public void MissingOrUnreadableRequest_ExitsOneWithAMessage(string? requestText)
     {
         var requestPath = Path.Combine(_root, "request.json");
         if (requestText != null)
@@ -230,7 +230,7 @@ public sealed class RelinkSearchTests : IDisposable
 
         var (exit, _, stderr) = RunProgram(requestPath);
 
-        Assert.NotEqual(0, exit);
-        Assert.Contains("request.json", stderr);
+        Assert.Equal(1, exit);
+        Assert.Contains($"Cannot read request '{requestPath}'", stderr);
     }
 }

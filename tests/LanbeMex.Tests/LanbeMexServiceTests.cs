@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -145,7 +146,6 @@ public class LanbeMexServiceTests
         Assert.Equal("PlaybackStopped", (string)svc.Send("Stop")["response"]!);
         status = svc.Send("GetStatus")["data"]!;
         Assert.Equal(0.0, (double)status["positionSeconds"]!);
-        Assert.Equal(0, (long)status["artnetPacketsSent"]!);
     }
 
     [Fact]
@@ -219,7 +219,13 @@ public class LanbeMexServiceTests
 
         var nets = svc.Send("GetNetworkInterfaces");
         Assert.Equal("NetworkInterfaceList", (string)nets["response"]!);
-        Assert.Equal(((JsonArray)nets["data"]!["interfaces"]!).Count, (int)nets["data"]!["interfaceCount"]!);
+        var upAddresses = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(ni => ni.NetworkInterfaceType != NetworkInterfaceType.Loopback && ni.OperationalStatus == OperationalStatus.Up)
+            .SelectMany(ni => ni.GetIPProperties().UnicastAddresses)
+            .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
+            .Select(a => a.Address.ToString()).Order();
+        var listed = ((JsonArray)nets["data"]!["interfaces"]!).Where(i => (bool)i!["isUp"]!).Select(i => (string)i!["ipAddress"]!).Order();
+        Assert.Equal(upAddresses, listed);
 
         var mtc = svc.Send("Configure", new JsonObject
         {

@@ -1,3 +1,4 @@
+using MediaController.Processing.Waveform;
 using System.Text.Json;
 using Xunit;
 
@@ -39,9 +40,28 @@ public class ProcessingTests
         Assert.Equal((1, MediaFixture.SampleRate, 16, expectedFrames), MediaFixture.ReadWav(Path.Combine(output, "ch1.wav")));
         Assert.Equal((2, MediaFixture.SampleRate, 16, expectedFrames), MediaFixture.ReadWav(Path.Combine(output, "stereo.wav")));
         Assert.Equal((1, MediaFixture.SampleRate, 16, expectedFrames), MediaFixture.ReadWav(Path.Combine(output, "combinedmono.wav")));
+        // Left: the tone; right: silence, then LTC. stereo.wav is the two, combinedmono.wav their mix.
+        var ch0 = MediaFixture.ReadSamples(Path.Combine(output, "ch0.wav"))[0];
+        var ch1 = MediaFixture.ReadSamples(Path.Combine(output, "ch1.wav"))[0];
+        int lead = (int)(MediaFixture.SampleRate * MediaFixture.LtcStartSeconds);
+        Assert.True(ch0.Max() > 4000);
+        Assert.All(ch1[..lead], sample => Assert.Equal(0, sample));
+        Assert.True(ch1[lead..].Max() > 4000);
+        var stereo = MediaFixture.ReadSamples(Path.Combine(output, "stereo.wav"));
+        Assert.Equal(ch0, stereo[0]);
+        Assert.Equal(ch1, stereo[1]);
+        var mono = MediaFixture.ReadSamples(Path.Combine(output, "combinedmono.wav"))[0];
+        Assert.All(Enumerable.Range(0, mono.Length), i => Assert.InRange(mono[i] - (ch0[i] + ch1[i]) / 2, -1, 1));
+        Assert.NotEqual(ch0, mono);
+        Assert.NotEqual(ch1, mono);
 
         var caches = Directory.GetFiles(Path.Combine(output, "Caches"), "*.wfcache").Select(Path.GetFileName).Order().ToArray();
         Assert.Equal(new[] { "ch0_ch0.wfcache", "ch1_ch0.wfcache", "combinedmono_ch0.wfcache", "stereo_ch0.wfcache", "stereo_ch1.wfcache" }, caches);
+        // ch1's levels are 0 over the silent lead and above 0 once the LTC sounds.
+        var cache = new CacheManager(Path.Combine(output, "Caches", "ch1_ch0.wfcache")).Load();
+        int leadPixels = (int)(MediaFixture.LtcStartSeconds * 1000 / cache.Header.HiResMillisPerPixel);
+        Assert.All(cache.HiResData[..(leadPixels - 1)], level => Assert.Equal(0f, level));
+        Assert.All(cache.HiResData[(leadPixels + 1)..^1], level => Assert.True(level > 0));
         var pngs = Directory.GetFiles(Path.Combine(output, "PNGs")).Select(Path.GetFileName).ToArray();
         Assert.Equal(new[] { "ch0_lowRes.png" }, pngs);
 
