@@ -115,6 +115,31 @@ public class ProcessingTests
     }
 
     [Fact]
+    public void LogScaledLevelsReachTheTargetPeakAndAnLtcBreakInTheFirstFramesStartsARegion()
+    {
+        var folder = _media.NewFolder("logscale");
+        var settings = new { processing = new { normalize = true, log_scale = true, target_peak = 0.95 } };
+        // Caches from the written WAVs (WaveformProcessor), then from the streamed audio.
+        foreach (var (writeWavs, cacheName) in new[] { (true, "ch0_ch0.wfcache"), (false, "ch0.wfcache") })
+        {
+            var output = Path.Combine(folder, cacheName);
+            var options = new { metadata = false, audio_write_wav_files = writeWavs, waveform_png_low = false, waveform_png_mid = false, waveform_png_hi = false };
+            var manifest = _media.WriteManifest(folder, options, settings, (_media.LtcBreakAudio, output));
+
+            var (exitCode, log) = _media.RunMediaController($"--input-list={manifest}", "--no-video-proxy");
+
+            Assert.True(exitCode == 0, log);
+            // The left channel is a steady tone, so every hi-res level sits at the target peak.
+            var cache = new CacheManager(Path.Combine(output, "Caches", cacheName)).Load();
+            Assert.All(cache.HiResData, level => Assert.Equal(0.95f, level, 0.001f));
+            // The jump after the second LTC frame ends the first region there.
+            var regions = JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "ltc-ch1", "regions.json"))).RootElement.GetProperty("ltc_regions");
+            Assert.Equal(new[] { "01:00:00:00-01:00:00:01", "02:00:00:00-02:00:03:11" }, regions.EnumerateArray().Select(r =>
+                $"{r.GetProperty("region_start_timecode").GetString()}-{r.GetProperty("region_end_timecode").GetString()}"));
+        }
+    }
+
+    [Fact]
     public void TwoWorkersProcessTheGoodFileAndReportTheBrokenOne()
     {
         var folder = _media.NewFolder("workers");

@@ -368,10 +368,12 @@ namespace MediaController.Core
             startInfo.ArgumentList.Add(targetFileName);
             startInfo.ArgumentList.Add(linkPath);
 
-            var process = Process.Start(startInfo);
-            // The exit code and error output are never read, so a failed ln raises no exception
-            // and the caller still logs success.
+            using var process = Process.Start(startInfo);
+            // A failed ln throws with its error output, so the caller logs a warning, not success.
+            var error = process?.StandardError.ReadToEnd();
             process?.WaitForExit();
+            if (process?.ExitCode != 0)
+                throw new IOException($"ln failed: {error}");
         }
         /// <summary>
         /// Checks if a file is a library file based on extension.
@@ -405,7 +407,7 @@ namespace MediaController.Core
                 startInfo.ArgumentList.Add("755");
                 startInfo.ArgumentList.Add(filePath);
 
-                var process = System.Diagnostics.Process.Start(startInfo);
+                using var process = System.Diagnostics.Process.Start(startInfo);
                 process?.WaitForExit();
             }
             catch

@@ -142,7 +142,7 @@ public class LTCProcessor
         int channelIndex)
     {
         // The first three decoded frames are held back so their timestamps can be
-        // checked together before they seed the first region; after that every frame
+        // checked together before they seed the regions; after that every frame
         // goes through the branch below.
         if (!frameBuffer.Processed && frameBuffer.Frames.Count < 3)
         {
@@ -154,7 +154,7 @@ public class LTCProcessor
 
             if (frameBuffer.Frames.Count == 3)
             {
-                ProcessInitialFrames(frameBuffer, frames, ref currentRegion, ref prevTimecode, channelIndex);
+                ProcessInitialFrames(frameBuffer, frames, regions, ref currentRegion, ref prevTimecode, channelIndex);
                 frameBuffer.Processed = true;
             }
         }
@@ -268,6 +268,12 @@ public class LTCProcessor
                     break;
                     
                 case 32:
+                    // A 32-bit float WAV holds samples already in -1.0..1.0.
+                    if (format.Encoding == WaveFormatEncoding.IeeeFloat)
+                    {
+                        normalizedSample = BitConverter.ToSingle(buffer, byteOffset);
+                        break;
+                    }
                     int sample32 = BitConverter.ToInt32(buffer, byteOffset);
                     normalizedSample = sample32 / 2147483648.0;
                     break;
@@ -296,6 +302,7 @@ public class LTCProcessor
     private void ProcessInitialFrames(
         InitialFrameBuffer frameBuffer, 
         Dictionary<double, SMPTETimecode> frames,
+        List<LTCRegion> regions,
         ref LTCRegion? currentRegion,
         ref SMPTETimecode? prevTimecode,
         int channelIndex)
@@ -319,6 +326,14 @@ public class LTCProcessor
         foreach (var frame in frameBuffer.Frames)
         {
             frames[frame.Seconds] = frame.Timecode;
+
+            // A break among the first three frames ends the region, as in AddDecodedFrame, and
+            // the frame starts a new one below.
+            if (currentRegion != null && !(prevTimecode.HasValue && IsConsecutive(prevTimecode.Value, frame.Timecode, currentRegion.FrameRate)))
+            {
+                regions.Add(currentRegion);
+                currentRegion = null;
+            }
 
             if (currentRegion == null)
             {

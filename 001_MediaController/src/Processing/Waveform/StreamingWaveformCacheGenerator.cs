@@ -153,7 +153,9 @@ namespace MediaController.Processing.Waveform
             // Apply log scale if enabled
             if (_settings.Processing.LogScale)
             {
-                // Log scaling runs before normalisation, so the gain multiplies log-scaled values.
+                // Log scaling runs before normalisation, so the percentile is taken from, and
+                // the gain multiplies, log-scaled values.
+                ApplyLogScale(state.AllRmsValues);
                 ApplyLogScale(state.HiResRMS);
                 ApplyLogScale(state.MidResRMS);
                 ApplyLogScale(state.LowResRMS);

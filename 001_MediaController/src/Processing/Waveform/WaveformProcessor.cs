@@ -77,14 +77,19 @@ namespace MediaController.Processing.Waveform
                 ActualLowResMsPerPixel = lowResMsPerPixel
             };
 
-            // The percentile is taken from the hi-res values before log scaling, and the gain
-            // is then applied to the log-scaled values.
+            // The percentile is taken from the hi-res values before log scaling, then log-scaled
+            // like them (the scale keeps their order), since the gain is applied to the log-scaled
+            // values.
             if (_options.Normalize && result.HiRes.Length > 0)
             {
                 var sorted = (float[])result.HiRes.Clone();
                 Array.Sort(sorted);
                 int percentileIndex = Math.Min((int)Math.Floor(sorted.Length * _options.OutlierPercentile), sorted.Length - 1);
                 result.PercentileValue = sorted[percentileIndex];
+                if (_options.LogScale && result.PercentileValue > 0)
+                {
+                    result.PercentileValue = (float)(Math.Log10(result.PercentileValue + 1) / Math.Log10(2.0));
+                }
                 if (result.PercentileValue > 0)
                 {
                     result.NormalizationGain = _options.TargetPeak / result.PercentileValue;
