@@ -62,16 +62,20 @@ public sealed class MidiInterop : IDisposable
     /// </summary>
     public void SendShortMessage(byte status, byte data1)
     {
-        // Sending while closed is a silent no-op, so callers need not check IsOpen.
-        if (!_isOpen) return;
+        // Sending while closed is a silent no-op, so callers need not check IsOpen. The send holds
+        // the lock, so Close cannot free the handles while one is in use.
+        lock (_lock)
+        {
+            if (!_isOpen) return;
 
-        if (OperatingSystem.IsMacOS())
-        {
-            SendCoreMidiMessage(status, data1);
-        }
-        else if (OperatingSystem.IsWindows())
-        {
-            SendWinMmMessage(status, data1);
+            if (OperatingSystem.IsMacOS())
+            {
+                SendCoreMidiMessage(status, data1);
+            }
+            else if (OperatingSystem.IsWindows())
+            {
+                SendWinMmMessage(status, data1);
+            }
         }
     }
 
@@ -82,8 +86,8 @@ public sealed class MidiInterop : IDisposable
     {
         lock (_lock)
         {
-            // Clearing _isOpen first makes any concurrent send skip before the handles are
-            // released.
+            // Clearing _isOpen first makes any later send skip; a send in progress holds the lock,
+            // so the handles are released only after it returns.
             if (!_isOpen) return;
             _isOpen = false;
 

@@ -321,9 +321,11 @@ public class TimecodeEngine : IDisposable
                     sleepMs = (int)((statusInterval - remainingTicks) * 1000 / qpcFreq) + 1;
                 }
 
-                _wake.Reset();
                 // The wait is capped at 500 ms so _shouldQuit is checked at least twice a second.
+                // The reset follows the wait: a wake set after the state read above still ends it,
+                // and the next pass reads the state that wake announced.
                 _wake.Wait(Math.Clamp(sleepMs, 1, 500));
+                _wake.Reset();
                 continue;
             }
 
@@ -413,8 +415,9 @@ public class TimecodeEngine : IDisposable
             }
             else
             {
-                // Keep the cycle aligned on LTC frame boundaries.
-                quarterFrameCount = (quarterFrameCount + 4) % 8;
+                // Keep the cycle aligned on LTC frame boundaries. A count left mid-frame by MTC
+                // being switched off is rounded down first, so Art-Net's check passes again.
+                quarterFrameCount = (quarterFrameCount / 4 * 4 + 4) % 8;
             }
 
             // Fixed pacing: move the schedule forward instead of catching up.

@@ -37,6 +37,10 @@ namespace LanbeMex.Server
         {
             var buffer = new byte[4096];
             var lineBuffer = new StringBuilder();
+            // One decoder per connection keeps a multi-byte UTF-8 character that is split across
+            // two reads until its last byte arrives.
+            var decoder = Encoding.UTF8.GetDecoder();
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
             try
             {
@@ -46,10 +50,8 @@ namespace LanbeMex.Server
                     if (bytesRead == 0)
                         break;
 
-                    // Decoding each chunk separately can split a multi-byte UTF-8 character that
-                    // crosses a 4096-byte read boundary.
-                    var chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead);
-                    lineBuffer.Append(chunk);
+                    var charCount = decoder.GetChars(buffer, 0, bytesRead, chars, 0);
+                    lineBuffer.Append(chars, 0, charCount);
 
                     var content = lineBuffer.ToString();
                     int newlineIndex;
