@@ -978,14 +978,17 @@ namespace CPMissingMediaManager.Services
             if (!string.IsNullOrEmpty(parent)) scopes.Add(parent);
             if (_request.SearchPaths != null) scopes.AddRange(_request.SearchPaths);
 
-            foreach (var scope in scopes)
+            foreach (var scope in scopes.Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                // Skips blank scopes and scopes already probed by an earlier file,
-                // case-insensitively.
-                if (string.IsNullOrWhiteSpace(scope) || _scopeProbeCache.ContainsKey(scope)) continue;
-                var probe = IndexedSearchService.ProbeIndexScope(scope);
-                _scopeProbeCache[scope] = probe;
-                _progressReporter($"  index scope probe: {scope} -> indexed={(probe.Indexed?.ToString() ?? "unknown")} {probe.Detail}");
+                // Skips blank scopes; a scope already probed by an earlier file (compared
+                // case-insensitively) reuses that probe, so this file still gets its note.
+                if (string.IsNullOrWhiteSpace(scope)) continue;
+                if (!_scopeProbeCache.TryGetValue(scope, out var probe))
+                {
+                    probe = IndexedSearchService.ProbeIndexScope(scope);
+                    _scopeProbeCache[scope] = probe;
+                    _progressReporter($"  index scope probe: {scope} -> indexed={(probe.Indexed?.ToString() ?? "unknown")} {probe.Detail}");
+                }
 
                 // Indexed == null means the probe could not tell. Only an explicit false produces
                 // the note.

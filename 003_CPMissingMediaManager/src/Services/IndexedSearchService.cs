@@ -493,12 +493,10 @@ public static class IndexedSearchService
             using var process = new Process();
             process.StartInfo = startInfo;
             process.Start();
-            // Stdout is read asynchronously while stderr is read to end, so neither redirected
-            // pipe can fill and stall the probe.
+            // Both pipes are read asynchronously, so neither can fill and stall the probe, and a
+            // tool that hangs with its pipes open still meets this 15-second limit.
             var stdoutTask = process.StandardOutput.ReadToEndAsync();
-            string stderr = process.StandardError.ReadToEnd();
-            // Because the stderr read above blocks until the tool closes stderr, a tool that hangs
-            // with stderr open is not reached by this 15-second limit.
+            var stderrTask = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(15000))
             {
                 // mdutil on a network mount can hang; don't wait for it forever.
@@ -508,6 +506,7 @@ public static class IndexedSearchService
                 return "probe timed out";
             }
             sb.Append(stdoutTask.GetAwaiter().GetResult());
+            string stderr = stderrTask.GetAwaiter().GetResult();
             if (!string.IsNullOrWhiteSpace(stderr)) sb.AppendLine().Append("stderr: ").Append(stderr);
         }
         catch (Exception ex)
