@@ -52,6 +52,9 @@ internal sealed class ClockServer : IDisposable
             {
                 var c = _listener.AcceptTcpClient();
                 c.NoDelay = true;
+                // A client that stops reading fails its write after this, instead of blocking the
+                // tick under the lock; the tick loop then drops it.
+                c.SendTimeout = 1000;
                 lock (_lock) _clients.Add(c);
                 Log.Info($"clock client connected ({_clients.Count})");
             }
@@ -99,8 +102,8 @@ internal sealed class ClockServer : IDisposable
                 List<TcpClient>? dead = null;
                 foreach (var c in _clients)
                 {
-                    // This write blocks while the lock is held. A client that stops reading can
-                    // stall ticks and accepts until the socket fails.
+                    // This write blocks while the lock is held, for at most the client's send
+                    // timeout (set at accept).
                     try { c.GetStream().Write(buf, 0, buf.Length); }
                     catch { (dead ??= new()).Add(c); }
                 }

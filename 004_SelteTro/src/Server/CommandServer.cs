@@ -74,15 +74,18 @@ internal sealed class CommandServer : IDisposable
     {
         var buf = new byte[8192];
         var line = new StringBuilder();
+        // One decoder per client keeps a multi-byte UTF-8 character that spans two reads until its
+        // last byte arrives.
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
         try
         {
             while (_running)
             {
                 int n = c.Stream.Read(buf, 0, buf.Length);
                 if (n <= 0) break;
-                var text = Encoding.UTF8.GetString(buf, 0, n);
-                // Text is split into lines after each read. A multi-byte UTF-8 character that
-                // spans two reads decodes as replacement characters.
+                var text = chars.AsSpan(0, decoder.GetChars(buf, 0, n, chars, 0));
+                // Text is split into lines after each read.
                 foreach (var ch in text)
                 {
                     if (ch == '\n')
