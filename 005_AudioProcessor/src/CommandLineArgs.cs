@@ -214,7 +214,8 @@ RENDER MODE (reads one .wfcache):
     --length <count>         Number of values of the JSON data (default: all)
     --png-dir <dir>          Write PNG images to this directory
     --height <px>            PNG height (default: 300)
-    --max-chunks <n>         Chunking of wide images (default: 0, 16384 px per image)
+    --max-chunks <n>         Widest image, in 16384 px chunks; wider levels are split
+                             into parts (default: 0, 16384 px per image)
     --background <RRGGBB>    PNG background colour (default: 0B0B0B)
     --foreground <RRGGBB>    PNG waveform colour (default: 808080)
 

@@ -247,7 +247,7 @@ internal class Program
         var pngOptions = new PNGRenderOptions
         {
           Height = args.PngHeight,
-          MaxWidth = args.MaxChunks > 0 ? Math.Min(16384, args.MaxChunks * 16384) : 16384,
+          MaxWidth = args.MaxChunks > 0 ? Math.Max(16384, args.MaxChunks * 16384) : 16384,
           BackgroundColor = args.BackgroundColor,
           ForegroundColor = args.ForegroundColor
         };

@@ -77,6 +77,23 @@ public sealed class AudioProcessorTests : IDisposable
     }
 
     [Fact]
+    public void RenderMode_MaxChunksAllowsWiderPngs()
+    {
+        // 70000 frames at 4 samples per hi-res pixel: 17500 levels, more than one 16384 px chunk.
+        string wav = WriteStereoWav("long.wav", 0.3, 0.2, frames: 70000);
+        Assert.Equal(0, Run("--mode", "cache", "--input", wav, "--output", _dir, "--hires-ms", "0.5").ExitCode);
+        string cache = Path.Combine(_dir, "long_ch0.wfcache");
+
+        string parts = Path.Combine(_dir, "parts");
+        Assert.Equal(0, Run("--mode", "render", "--input", cache, "--png-dir", parts).ExitCode);
+        Assert.Equal((16384u, 300u), PngSize(Path.Combine(parts, "ch0_hires_part000.png")));
+
+        string wide = Path.Combine(_dir, "wide");
+        Assert.Equal(0, Run("--mode", "render", "--input", cache, "--png-dir", wide, "--max-chunks", "2").ExitCode);
+        Assert.Equal((17500u, 300u), PngSize(Path.Combine(wide, "ch0_hires.png")));
+    }
+
+    [Fact]
     public void ValidateMode_AcceptsValidCacheAndRejectsBrokenOnes()
     {
         string cache = MakeCache();
@@ -164,12 +181,12 @@ public sealed class AudioProcessorTests : IDisposable
     /// <summary>
     /// 16-bit stereo WAV of 440 Hz sines with the given amplitudes (0..1).
     /// </summary>
-    private string WriteStereoWav(string name, double leftAmplitude, double rightAmplitude)
+    private string WriteStereoWav(string name, double leftAmplitude, double rightAmplitude, int frames = Frames)
     {
         string path = Path.Combine(_dir, name);
         using var writer = new BinaryWriter(File.Create(path));
         writer.Write("RIFF"u8);
-        writer.Write(36 + Frames * 4);
+        writer.Write(36 + frames * 4);
         writer.Write("WAVEfmt "u8);
         writer.Write(16);
         writer.Write((short)1);
@@ -179,8 +196,8 @@ public sealed class AudioProcessorTests : IDisposable
         writer.Write((short)4);
         writer.Write((short)16);
         writer.Write("data"u8);
-        writer.Write(Frames * 4);
-        for (int i = 0; i < Frames; i++)
+        writer.Write(frames * 4);
+        for (int i = 0; i < frames; i++)
         {
             double s = Math.Sin(2 * Math.PI * 440 * i / SampleRate);
             writer.Write((short)Math.Round(s * leftAmplitude * 32767));
