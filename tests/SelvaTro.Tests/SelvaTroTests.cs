@@ -14,9 +14,12 @@ public sealed class SelvaTroTests : IDisposable
     const string Ffmpeg = "/opt/ffmpeg-7.1/bin/ffmpeg";
     const string Font = "/usr/share/fonts/truetype/dejavu/DejaVuSans-Bold.ttf";
 
-    /// <summary>Cue number and label shown from each start second to the next (the clip is 6 s).</summary>
+    /// <summary>
+    /// Cue number and label shown from each start second to the next (the clip is 6 s). "Photos"
+    /// ends in "os", which the cleaning of timing suffixes such as "0.5s" must leave whole.
+    /// </summary>
     static readonly (double Start, string Cue, string Label)[] Segments =
-        { (0, "3", "INTRO"), (2, "4", "VERSE"), (4, "7", "CHORUS") };
+        { (0, "3", "INTRO"), (2, "4", "VERSE"), (4, "7", "Photos") };
 
     readonly string _dir = Directory.CreateTempSubdirectory("selvatro-").FullName;
 

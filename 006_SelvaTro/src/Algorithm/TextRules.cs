@@ -202,8 +202,12 @@ public static class TextRules
         return !ArePropertiesEqual(previous, current.ToPropertyResults(), uniquePropertyNames, similarityThreshold);
     }
 
+    /// <summary>
+    /// The time needs at least one real digit, so a word ending in "os" (such as "Photos") is not
+    /// taken for a misread "0s".
+    /// </summary>
     private static readonly Regex TimeWithNumberPattern = new Regex(
-        @"\s*-?\s*[0-9Oo]+\.?[0-9Oo]*s\s*[0-9Oo]*%?\s*$",
+        @"\s*-?\s*(?=[Oo.]*[0-9])[0-9Oo]+\.?[0-9Oo]*s\s*[0-9Oo]*%?\s*$",
         RegexOptions.Compiled);
 
     private static readonly Regex PercentOnlyPattern = new Regex(

@@ -116,25 +116,25 @@ public sealed unsafe class FfmpegFrameSource : IFrameSource
         // opened.
         _fmt = fmt;
         if (ffmpeg.avformat_find_stream_info(_fmt, null) < 0)
-            throw new FrameSourceException(FrameSourceErrorKind.NoVideoTrack, "Error: no video tracks found in the file");
+            throw Fail(FrameSourceErrorKind.NoVideoTrack, "Error: no video tracks found in the file");
 
         AVCodec* codec = null;
         _videoStream = ffmpeg.av_find_best_stream(_fmt, AVMediaType.AVMEDIA_TYPE_VIDEO, -1, -1, &codec, 0);
         if (_videoStream < 0)
-            throw new FrameSourceException(FrameSourceErrorKind.NoVideoTrack, "Error: no video tracks found in the file");
+            throw Fail(FrameSourceErrorKind.NoVideoTrack, "Error: no video tracks found in the file");
 
         AVStream* stream = _fmt->streams[_videoStream];
         _timeBase = stream->time_base;
 
         if (codec == null)
-            throw new FrameSourceException(FrameSourceErrorKind.DecoderUnavailable, "Error: no video decoder is available for this file.");
+            throw Fail(FrameSourceErrorKind.DecoderUnavailable, "Error: no video decoder is available for this file.");
         _codec = ffmpeg.avcodec_alloc_context3(codec);
         if (_codec == null || ffmpeg.avcodec_parameters_to_context(_codec, stream->codecpar) < 0)
-            throw new FrameSourceException(FrameSourceErrorKind.DecoderUnavailable, "Error: no video decoder is available for this file.");
+            throw Fail(FrameSourceErrorKind.DecoderUnavailable, "Error: no video decoder is available for this file.");
         // Zero lets the decoder pick the thread count itself.
         _codec->thread_count = 0; // automatic
         if (ffmpeg.avcodec_open2(_codec, codec, null) < 0)
-            throw new FrameSourceException(FrameSourceErrorKind.DecoderUnavailable, "Error: no video decoder is available for this file.");
+            throw Fail(FrameSourceErrorKind.DecoderUnavailable, "Error: no video decoder is available for this file.");
 
         // Prefers the average rate and falls back to the container's base rate; if neither is
         // positive, NominalFrameRate stays 0.
@@ -158,6 +158,16 @@ public sealed unsafe class FfmpegFrameSource : IFrameSource
 
         _scratch = ffmpeg.av_frame_alloc();
         _packet = ffmpeg.av_packet_alloc();
+    }
+
+    /// <summary>
+    /// Frees what the constructor has opened so far, since a failed constructor leaves no instance
+    /// to dispose, and gives the exception to throw.
+    /// </summary>
+    FrameSourceException Fail(FrameSourceErrorKind kind, string message)
+    {
+        Dispose();
+        return new FrameSourceException(kind, message);
     }
 
     /// <summary>

@@ -85,16 +85,16 @@ public sealed class FrameSource : IFrameSource, IDisposable
         TrySetupD3D(attrs); // Falls back to software decode if this fails.
 
         int hr = MFCreateSourceReaderFromURL(videoPath, attrs, out _reader);
-        if (hr < 0) throw new FrameSourceException(FrameSourceErrorKind.NoVideoTrack, "Error: no video tracks found in the file");
+        if (hr < 0) throw Fail(FrameSourceErrorKind.NoVideoTrack, "Error: no video tracks found in the file");
 
         // Video only, first video stream.
         _reader!.SetStreamSelection(MF_SOURCE_READER_ALL_STREAMS, false);
         if (_reader.SetStreamSelection(MF_SOURCE_READER_FIRST_VIDEO_STREAM, true) < 0)
-            throw new FrameSourceException(FrameSourceErrorKind.NoVideoTrack, "Error: no video tracks found in the file");
+            throw Fail(FrameSourceErrorKind.NoVideoTrack, "Error: no video tracks found in the file");
 
         // Nominal frame rate from the native media type's MF_MT_FRAME_RATE ratio.
         if (_reader.GetNativeMediaType(MF_SOURCE_READER_FIRST_VIDEO_STREAM, 0, out var nativeType) < 0)
-            throw new FrameSourceException(FrameSourceErrorKind.NoVideoTrack, "Error: no video tracks found in the file");
+            throw Fail(FrameSourceErrorKind.NoVideoTrack, "Error: no video tracks found in the file");
         var frameRate = MF_MT_FRAME_RATE;
         if (nativeType.GetUINT64(ref frameRate, out ulong packed) >= 0)
         {
@@ -113,7 +113,7 @@ public sealed class FrameSource : IFrameSource, IDisposable
         int typeHr = _reader.SetCurrentMediaType(MF_SOURCE_READER_FIRST_VIDEO_STREAM, IntPtr.Zero, outType);
         Marshal.ReleaseComObject(outType);
         if (typeHr < 0)
-            throw new FrameSourceException(FrameSourceErrorKind.DecoderUnavailable,
+            throw Fail(FrameSourceErrorKind.DecoderUnavailable,
                 "Error: no video decoder is available for this file. If the recording is HEVC, install the 'HEVC Video Extensions' from the Microsoft Store and try again.");
 
         // Width, height and stride must be read after the RGB32 output type is set, since the
@@ -135,6 +135,16 @@ public sealed class FrameSource : IFrameSource, IDisposable
         // Example: 25 fps gives 400,000 hns (40 ms). This is also the slack allowed when a seek
         // lands slightly after the requested time.
         _frameDurHns = (long)(1e7 / rate);
+    }
+
+    /// <summary>
+    /// Releases what the constructor has opened so far, since a failed constructor leaves no
+    /// instance to dispose, and gives the exception to throw.
+    /// </summary>
+    private FrameSourceException Fail(FrameSourceErrorKind kind, string message)
+    {
+        Dispose();
+        return new FrameSourceException(kind, message);
     }
 
     /// <summary>

@@ -55,7 +55,7 @@ public sealed class OcrService
                 if (r.Length > 0) votes.Add((r, false));
             }
             var binR = RecognizeAtFactor(frame, rect, 3, binThreshold: 170);
-            if (binR.Length > 0) votes.Add((binR, false));
+            if (binR.Length > 0) votes.Add((binR, true));
             binR = RecognizeAtFactor(frame, rect, 3, binThreshold: 120);
             if (binR.Length > 0) votes.Add((binR, true));
 
