@@ -25,7 +25,7 @@ public sealed class LanbeMexProcess : IDisposable
         while (!File.Exists(Path.Combine(dir, "Program.sln")))
             dir = Path.GetDirectoryName(dir)!;
         var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-        var psi = new ProcessStartInfo(Path.Combine(dir, "002_LanbeMex", "bin", config, "net10.0", "LanbeMex"))
+        var psi = new ProcessStartInfo(Path.Combine(dir, "LanbeMex", "bin", config, "net10.0", "LanbeMex"))
         {
             RedirectStandardError = true,
             RedirectStandardOutput = true,
