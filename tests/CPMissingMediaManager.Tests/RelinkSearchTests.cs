@@ -50,7 +50,7 @@ public sealed class RelinkSearchTests : IDisposable
         while (!File.Exists(Path.Combine(dir, "Program.sln")))
             dir = Path.GetDirectoryName(dir)!;
         var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-        var psi = new ProcessStartInfo(Path.Combine(dir, "003_CPMissingMediaManager", "bin", config, "net10.0",
+        var psi = new ProcessStartInfo(Path.Combine(dir, "CPMissingMediaManager", "bin", config, "net10.0",
             "CPMissingMediaManager"))
         {
             RedirectStandardOutput = true,
