@@ -69,7 +69,7 @@ internal sealed class Service : IDisposable
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent!;
         var config = typeof(Service).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration;
-        return Path.Combine(dir.FullName, "004_SelteTro", "bin", config, "net10.0", "SelteTro");
+        return Path.Combine(dir.FullName, "SelteTro", "bin", config, "net10.0", "SelteTro");
     }
 
     /// <summary>Sends one line and returns the next response, keeping the events before it.</summary>
