@@ -235,7 +235,7 @@ public sealed class AudioProcessorTests : IDisposable
         {
             repo = repo.Parent ?? throw new InvalidOperationException("Program.sln not found");
         }
-        string exe = Path.Combine(repo.FullName, "005_AudioProcessor", "bin", configuration, "net10.0", "AudioProcessor");
+        string exe = Path.Combine(repo.FullName, "AudioProcessor", "bin", configuration, "net10.0", "AudioProcessor");
 
         var info = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string arg in args)
