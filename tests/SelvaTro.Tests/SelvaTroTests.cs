@@ -31,7 +31,7 @@ public sealed class SelvaTroTests : IDisposable
         while (!File.Exists(Path.Combine(dir, "Program.sln")))
             dir = Path.GetDirectoryName(dir)!;
         var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-        return Path.Combine(dir, "006_SelvaTro", "bin", config, "net10.0", "SelvaTro");
+        return Path.Combine(dir, "SelvaTro", "bin", config, "net10.0", "SelvaTro");
     }
 
     static (int ExitCode, string Output) Run(string program, params string[] args)
