@@ -346,28 +346,28 @@ public class CacheManager
             };
 
             // Update header with actual resolution info
-            var header2 = cacheFile.Header;
+            var cacheHeader = cacheFile.Header;
             // The offsets and counts are filled in after Create because they depend on the actual
             // array lengths produced by ProcessChannel.
-            header2.HiResMillisPerPixel = (float)resolutions.HiResMillisecondsPerPixel;
-            header2.HiResCount = (uint)waveformData.HiRes.Length;
+            cacheHeader.HiResMillisPerPixel = (float)resolutions.HiResMillisecondsPerPixel;
+            cacheHeader.HiResCount = (uint)waveformData.HiRes.Length;
             // The data starts after the fixed 256-byte header that ReadHeader expects.
-            header2.HiResOffset = 256; // Header size
-            header2.MidResMillisPerPixel = (float)resolutions.MidResMillisecondsPerPixel;
-            header2.MidResCount = (uint)waveformData.MidRes.Length;
+            cacheHeader.HiResOffset = 256; // Header size
+            cacheHeader.MidResMillisPerPixel = (float)resolutions.MidResMillisecondsPerPixel;
+            cacheHeader.MidResCount = (uint)waveformData.MidRes.Length;
             // For 1000 hi-res values, MidResOffset = 256 + 4000 = 4256.
-            header2.MidResOffset = header2.HiResOffset + (uint)(waveformData.HiRes.Length * sizeof(float));
+            cacheHeader.MidResOffset = cacheHeader.HiResOffset + (uint)(waveformData.HiRes.Length * sizeof(float));
             // Low res uses the ms-per-pixel actually used by the processor, not the configured
             // value.
-            header2.LowResMillisPerPixel = (float)waveformData.ActualLowResMsPerPixel;
-            header2.LowResCount = (uint)waveformData.LowRes.Length;
+            cacheHeader.LowResMillisPerPixel = (float)waveformData.ActualLowResMsPerPixel;
+            cacheHeader.LowResCount = (uint)waveformData.LowRes.Length;
             // The uint casts wrap for arrays of 2^30 floats or more, which would produce wrong
             // offsets.
-            header2.LowResOffset = header2.MidResOffset + (uint)(waveformData.MidRes.Length * sizeof(float));
+            cacheHeader.LowResOffset = cacheHeader.MidResOffset + (uint)(waveformData.MidRes.Length * sizeof(float));
             // The checksum is written as zero and is not verified on load.
-            header2.Crc32 = 0;
+            cacheHeader.Crc32 = 0;
             // Assigned back in case the header is a value type, so that the edits reach cacheFile.
-            cacheFile.Header = header2;
+            cacheFile.Header = cacheHeader;
 
             // Write cache file
             string cacheFilename = $"{baseFilename}_ch{ch}.wfcache";

@@ -353,15 +353,15 @@ public class PNGRendererSkia
             _options.CompressionLevel
         );
 
-        using var data_encoded = pixmap.Encode(encodeOptions);
-        if (data_encoded == null)
+        using var encodedData = pixmap.Encode(encodeOptions);
+        if (encodedData == null)
         {
             throw new InvalidOperationException("Failed to encode PNG");
         }
 
         // FileMode.Create overwrites any earlier image with the same name.
         using var stream = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None);
-        data_encoded.SaveTo(stream);
+        encodedData.SaveTo(stream);
     }
 
     private SKColor ParseHexColor(string hex)
