@@ -196,8 +196,7 @@ public class PNGRendererSkia
 
                 // A copy is made because RenderSinglePNG takes an array and uses its length as the
                 // image width.
-                var chunkDataSpan = data.AsSpan(startIdx, chunkWidth);
-                float[] chunkData = chunkDataSpan.ToArray();
+                float[] chunkData = data.AsSpan(startIdx, chunkWidth).ToArray();
 
                 // A three-digit part number keeps the files in order when sorted by name up to
                 // part999; more chunks give wider numbers.
