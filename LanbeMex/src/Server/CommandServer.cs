@@ -88,7 +88,7 @@ namespace LanbeMex.Server
             {
                 // Unparseable input gets an error with requestId 0, because no ID can be recovered
                 // from it.
-                client.SendMessage(JsonProtocol.CreateErrorResponse("Error", 0, "Invalid JSON command"));
+                client.SendMessage(JsonProtocol.CreateErrorResponse(ResponseTypes.Error, 0, "Invalid JSON command"));
                 return;
             }
 
