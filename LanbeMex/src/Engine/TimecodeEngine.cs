@@ -305,12 +305,12 @@ public class TimecodeEngine : IDisposable
                 if (playing)
                 {
                     var statusTicksIdle = Stopwatch.GetTimestamp();
-                    // This is the elapsed time since the last status, despite the name.
-                    long remainingTicks = statusTicksIdle - lastStatusTicks;
-                    if (remainingTicks >= statusInterval)
+                    // This is the elapsed time since the last status.
+                    long elapsedTicks = statusTicksIdle - lastStatusTicks;
+                    if (elapsedTicks >= statusInterval)
                     {
                         lastStatusTicks = statusTicksIdle;
-                        remainingTicks = 0;
+                        elapsedTicks = 0;
                         RaiseStatus(positionSec, TimecodeCalculator.FormatTimecode(
                             positionSec + timecodeOffsetSec,
                             frameRate), true);
@@ -318,7 +318,7 @@ public class TimecodeEngine : IDisposable
 
                     // Sleep until the next status is due. For example, 100 ms after the last
                     // status with a 250 ms interval gives 150 + 1 ms.
-                    sleepMs = (int)((statusInterval - remainingTicks) * 1000 / qpcFreq) + 1;
+                    sleepMs = (int)((statusInterval - elapsedTicks) * 1000 / qpcFreq) + 1;
                 }
 
                 // The wait is capped at 500 ms so _shouldQuit is checked at least twice a second.
