@@ -333,11 +333,11 @@ public class TimecodeEngine : IDisposable
             // rate.
             double nominalFps = TimecodeCalculator.GetNominalFrameRate(frameRate);
 
-            // quarterTicks = Stopwatch ticks per LTC frame
-            long quarterTicks = (long)(qpcFreq / nominalFps);
+            // frameTicks = Stopwatch ticks per LTC frame
+            long frameTicks = (long)(qpcFreq / nominalFps);
             // MTC consumes its own quarter-frame cadence; Art-Net sends once
             // per full LTC frame (every 4th tick of this schedule).
-            long tickTicks = mtcOn ? quarterTicks / 4 : quarterTicks;
+            long tickTicks = mtcOn ? frameTicks / 4 : frameTicks;
 
             // A new schedule fires its first tick immediately and starts the MTC cycle at quarter
             // frame 0.
