@@ -67,8 +67,8 @@ public sealed class MtcOutput : IDisposable
         var dataType = quarterFrameIndex & 0x07;
         var nibble = GetQuarterFrameNibble(hours, minutes, seconds, frames, mtcType, dataType);
         // Quarter-frame data byte: piece number in the high nibble, value nibble in the low one.
-        var statusByte = (byte)((dataType << 4) | (nibble & 0x0F));
-        midi.SendShortMessage(0xF1, statusByte);
+        var dataByte = (byte)((dataType << 4) | (nibble & 0x0F));
+        midi.SendShortMessage(0xF1, dataByte);
     }
 
     private static byte GetQuarterFrameNibble(int hours, int minutes, int seconds, int frames, byte mtcType, int dataType)
