@@ -113,12 +113,12 @@ public sealed class MtcOutput : IDisposable
         var best = -1;
         for (var i = 0; i < count; i++)
         {
-            var free = MidiInterop.GetDeviceName(i);
-            if (free.Length == 0) continue;
+            var deviceName = MidiInterop.GetDeviceName(i);
+            if (deviceName.Length == 0) continue;
             // Requested name ending in a device name counts as a match, e.g. a longer prefixed
             // name ending in the device's name; empty names would match everything and are
             // skipped.
-            if (!name.EndsWith(free, StringComparison.OrdinalIgnoreCase)) continue;
+            if (!name.EndsWith(deviceName, StringComparison.OrdinalIgnoreCase)) continue;
             if (best >= 0) return -1;   // ambiguous, refuse
             best = i;
         }
