@@ -493,7 +493,7 @@ namespace CPMissingMediaManager.Services
 
             // Times the whole per-file search. The finally block records it even when an exception
             // ends the search.
-            var budget = Stopwatch.StartNew();
+            var fileClock = Stopwatch.StartNew();
             // path -> which search source(s) returned it, for per-candidate telemetry
             var candidateSource = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
@@ -848,8 +848,8 @@ namespace CPMissingMediaManager.Services
             }
             finally
             {
-                budget.Stop();
-                diag.ElapsedMs = budget.ElapsedMilliseconds;
+                fileClock.Stop();
+                diag.ElapsedMs = fileClock.ElapsedMilliseconds;
 
                 if (Telemetry.Enabled)
                 {
