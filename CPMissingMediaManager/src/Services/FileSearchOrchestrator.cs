@@ -170,12 +170,12 @@ namespace CPMissingMediaManager.Services
             int filesWithNearMisses = 0;
             int filesScopedRetryRescued = 0;
             // One-based position for the progress prefix, e.g. "[3/40]".
-            int perFile = 0;
+            int fileNumber = 0;
 
             foreach (var fileToFind in _request.Files)
             {
-                perFile++;
-                _progressReporter($"[{perFile}/{_request.Files.Count}] Searching for: {fileToFind.Filename}");
+                fileNumber++;
+                _progressReporter($"[{fileNumber}/{_request.Files.Count}] Searching for: {fileToFind.Filename}");
 
                 // SearchForFile traps its own exceptions into an "error" status, so one bad file
                 // does not stop the run.
