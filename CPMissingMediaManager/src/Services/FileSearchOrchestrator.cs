@@ -201,16 +201,16 @@ namespace CPMissingMediaManager.Services
                         filesScopedRetryRescued++;
                 }
 
-                // The literals must match the Status values assigned in SearchForFile.
+                // The cases must match the Status values assigned in SearchForFile.
                 switch (result.Status)
                 {
-                    case "matched": summary.Matched++; break;
-                    case "filename_matched": summary.FilenameMatched++; break;
-                    case "fallback_candidates": summary.FallbackCandidates++; break;
-                    case "not_found": summary.NotFound++; break;
-                    case "cloud_only": summary.CloudOnly++; break;
-                    case "checksum_mismatch": summary.ChecksumMismatch++; break;
-                    case "error": summary.Errors++; break;
+                    case FileStatus.Matched: summary.Matched++; break;
+                    case FileStatus.FilenameMatched: summary.FilenameMatched++; break;
+                    case FileStatus.FallbackCandidates: summary.FallbackCandidates++; break;
+                    case FileStatus.NotFound: summary.NotFound++; break;
+                    case FileStatus.CloudOnly: summary.CloudOnly++; break;
+                    case FileStatus.ChecksumMismatch: summary.ChecksumMismatch++; break;
+                    case FileStatus.Error: summary.Errors++; break;
                 }
             }
 
@@ -483,7 +483,7 @@ namespace CPMissingMediaManager.Services
                 OriginalPath = fileToFind.OriginalPath,
                 ExpectedChecksum = fileToFind.Checksum,
                 ExpectedFileSize = fileToFind.ExpectedFileSize,
-                Status = "not_found"
+                Status = FileStatus.NotFound
             };
 
             // Always allocated so the code below can write to it unconditionally. It is only
@@ -675,7 +675,7 @@ namespace CPMissingMediaManager.Services
                 // the timing and the summary line.
                 if (allSearchResults.Count == 0)
                 {
-                    result.Status = "not_found";
+                    result.Status = FileStatus.NotFound;
                     _progressReporter("  NOT FOUND: no candidates from any source");
                     return result;
                 }
@@ -747,7 +747,7 @@ namespace CPMissingMediaManager.Services
                 // the checksum-less fallback, then a filename-only match.
                 if (matchingCandidate != null)
                 {
-                    result.Status = "matched";
+                    result.Status = FileStatus.Matched;
                     result.FoundPath = matchingCandidate.Path;
                     result.ActualChecksum = matchingCandidate.Checksum;
                     result.ActualFileSize = matchingCandidate.FileSize;
@@ -757,7 +757,7 @@ namespace CPMissingMediaManager.Services
                 else if (cloudOnlyCandidate != null && result.Candidates.All(c => c.IsCloudOnly || c.Checksum == null))
                 {
                     // All candidates are cloud-only placeholders or failed to process
-                    result.Status = "cloud_only";
+                    result.Status = FileStatus.CloudOnly;
                     result.FoundPath = cloudOnlyCandidate.Path;
                     result.ActualFileSize = cloudOnlyCandidate.FileSize;
                     result.IsCloudOnly = true;
@@ -802,7 +802,7 @@ namespace CPMissingMediaManager.Services
                         // The first entry is the highest path-similarity candidate, because
                         // result.Candidates follows the sorted order.
                         var best = sizedCandidates.First();
-                        result.Status = "fallback_candidates";
+                        result.Status = FileStatus.FallbackCandidates;
                         result.FoundPath = best.Path;
                         result.ActualChecksum = best.Checksum;
                         result.ActualFileSize = best.FileSize;
@@ -811,7 +811,7 @@ namespace CPMissingMediaManager.Services
                     }
                     else
                     {
-                        result.Status = "not_found";
+                        result.Status = FileStatus.NotFound;
                         _progressReporter($"  NOT FOUND (fallback): {result.Candidates.Count} candidate(s) but none usable");
                     }
                 }
@@ -823,7 +823,7 @@ namespace CPMissingMediaManager.Services
 
                     if (filenameMatch != null)
                     {
-                        result.Status = "filename_matched";
+                        result.Status = FileStatus.FilenameMatched;
                         result.FoundPath = filenameMatch.Path;
                         result.ActualChecksum = filenameMatch.Checksum;
                         result.ActualFileSize = filenameMatch.FileSize;
@@ -834,14 +834,14 @@ namespace CPMissingMediaManager.Services
                     {
                         // Unreachable while at least one candidate exists, since filenameMatch is
                         // then non-null. It remains the status for an empty candidate list.
-                        result.Status = "checksum_mismatch";
+                        result.Status = FileStatus.ChecksumMismatch;
                         _progressReporter($"  CHECKSUM MISMATCH: {result.Candidates.Count} candidate(s) found but none match");
                     }
                 }
             }
             catch (Exception ex)
             {
-                result.Status = "error";
+                result.Status = FileStatus.Error;
                 result.Error = ex.GetType().Name + ": " + ex.Message;
                 diag.Notes.Add("Unhandled exception during search: " + ex.GetType().Name + ": " + ex.Message);
                 _progressReporter($"  ERROR: {ex.GetType().Name}: {ex.Message}");
