@@ -719,7 +719,7 @@ namespace CPMissingMediaManager.Services
                     if (candidate.Checksum != null &&
                         string.Equals(candidate.Checksum, fileToFind.Checksum, StringComparison.OrdinalIgnoreCase))
                     {
-                        if (Telemetry.Enabled) candidate.Rejection = "matched";
+                        if (Telemetry.Enabled) candidate.Rejection = RejectionReason.Matched;
                         matchingCandidate = candidate;
                         break;
                     }
@@ -728,12 +728,12 @@ namespace CPMissingMediaManager.Services
                     // a size mismatch or a hash error are never overwritten.
                     if (Telemetry.Enabled && candidate.Rejection == null && candidate.Checksum != null)
                     {
-                        candidate.Rejection = "checksum_differs";
+                        candidate.Rejection = RejectionReason.ChecksumDiffers;
                         candidate.RejectionDetail = "expected=" + Short(fileToFind.Checksum) + " actual=" + Short(candidate.Checksum);
                     }
 
                     if (Telemetry.Enabled)
-                        _progressReporter($"    candidate [{candidate.Source}] {candidatePath} -> {candidate.Rejection ?? "not_evaluated"}{(candidate.RejectionDetail != null ? " (" + candidate.RejectionDetail + ")" : "")}");
+                        _progressReporter($"    candidate [{candidate.Source}] {candidatePath} -> {candidate.Rejection ?? RejectionReason.NotEvaluated}{(candidate.RejectionDetail != null ? " (" + candidate.RejectionDetail + ")" : "")}");
 
                     // Keeps the first placeholder in similarity order, so the cloud_only result
                     // points at the best-ranked placeholder.
@@ -1099,7 +1099,7 @@ namespace CPMissingMediaManager.Services
             // Keep the rows a reader is most likely to need: the decisive match
             // first, then anything with a checksum, then by path similarity.
             var keep = result.Candidates
-                .OrderByDescending(c => c.Rejection == "matched" ? 2 : (c.Checksum != null ? 1 : 0))
+                .OrderByDescending(c => c.Rejection == RejectionReason.Matched ? 2 : (c.Checksum != null ? 1 : 0))
                 .ThenByDescending(c => c.PathSimilarityScore)
                 .Take(MaxCandidateRecordsPerFile)
                 .ToList();
@@ -1168,7 +1168,7 @@ namespace CPMissingMediaManager.Services
                 if (candidate.IsCloudOnly)
                 {
                     candidate.SizeMatches = false;
-                    candidate.Rejection = "cloud_placeholder";
+                    candidate.Rejection = RejectionReason.CloudPlaceholder;
                     candidate.RejectionDetail =
                         $"size={candidate.FileSize} expected={fileToFind.ExpectedFileSize} " +
                         "(size-ratio heuristic: <1% of expected AND <100KB)";
@@ -1188,7 +1188,7 @@ namespace CPMissingMediaManager.Services
                     }
                     catch (UnauthorizedAccessException ex)
                     {
-                        candidate.Rejection = "hash_access_denied";
+                        candidate.Rejection = RejectionReason.HashAccessDenied;
                         candidate.RejectionException = ex.GetType().Name;
                         candidate.RejectionDetail = ex.Message;
                         _progressReporter($"    HASH DENIED: {path} — {ex.Message}");
@@ -1200,14 +1200,14 @@ namespace CPMissingMediaManager.Services
                         // retry.
                         var win32 = ex.HResult & 0xFFFF;
                         bool sharing = win32 == 32 || win32 == 33; // ERROR_SHARING_VIOLATION / LOCK_VIOLATION
-                        candidate.Rejection = sharing ? "hash_sharing_violation" : "hash_io_error";
+                        candidate.Rejection = sharing ? RejectionReason.HashSharingViolation : RejectionReason.HashIoError;
                         candidate.RejectionException = ex.GetType().Name;
                         candidate.RejectionDetail = $"win32={win32}: {ex.Message}";
                         _progressReporter($"    HASH IO FAIL{(sharing ? " (SHARING VIOLATION — file is open elsewhere)" : "")}: {path} — {ex.Message}");
                     }
                     catch (Exception ex)
                     {
-                        candidate.Rejection = "hash_other_error";
+                        candidate.Rejection = RejectionReason.HashOtherError;
                         candidate.RejectionException = ex.GetType().Name;
                         candidate.RejectionDetail = ex.Message;
                         _progressReporter($"    HASH FAIL: {path} — {ex.GetType().Name}: {ex.Message}");
@@ -1215,7 +1215,7 @@ namespace CPMissingMediaManager.Services
                 }
                 else
                 {
-                    candidate.Rejection = "size_mismatch";
+                    candidate.Rejection = RejectionReason.SizeMismatch;
                     candidate.RejectionDetail =
                         $"actual={candidate.FileSize} expected={fileToFind.ExpectedFileSize} " +
                         $"delta={candidate.FileSize - fileToFind.ExpectedFileSize}";
@@ -1224,7 +1224,7 @@ namespace CPMissingMediaManager.Services
             }
             catch (Exception ex)
             {
-                candidate.Rejection = "stat_error";
+                candidate.Rejection = RejectionReason.StatError;
                 candidate.RejectionException = ex.GetType().Name;
                 candidate.RejectionDetail = ex.Message;
                 _progressReporter($"    Error evaluating {path}: {ex.GetType().Name}: {ex.Message}");
