@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using CPMissingMediaManager.Services;
 
 namespace CPMissingMediaManager.Models;
 
@@ -85,7 +86,7 @@ public class IndexSearchDiagnostics
     // "none" = no indexed-search backend on this platform. A default-initialized record
     // must not serialize as an empty tool name.
     [JsonPropertyName("tool")]
-    public string Tool { get; set; } = "none";
+    public string Tool { get; set; } = IndexedSearchService.ToolNone;
 
     [JsonPropertyName("tool_path")]
     public string? ToolPath { get; set; }
@@ -326,7 +327,7 @@ public class EnvironmentInfo
     /// record.
     /// </summary>
     [JsonPropertyName("index_backend")]
-    public string IndexBackend { get; set; } = "none";
+    public string IndexBackend { get; set; } = IndexedSearchService.ToolNone;
 
     // Human-readable resolved detail for index_backend — tells "ran and returned nothing"
     // apart from "quietly absent".

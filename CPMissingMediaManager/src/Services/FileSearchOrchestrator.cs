@@ -280,7 +280,7 @@ namespace CPMissingMediaManager.Services
             // Queried again, separately from BuildEnvironmentInfo, only to decide whether the
             // Windows Search coverage warning applies.
             var (backend, backendDetail) = IndexedSearchService.DescribeBackend();
-            if (backend == "windows-search-adodb")
+            if (backend == IndexedSearchService.ToolWindowsSearchAdodb)
             {
                 searchResults.Warnings.Add(
                     "windows_index_scope: this run used Windows Search (SystemIndex). It indexes only the locations " +
@@ -883,7 +883,7 @@ namespace CPMissingMediaManager.Services
             _progressReporter(
                 $"[CPMM-SUMMARY] file='{result.Filename}' status={result.Status} " +
                 $"origExists={diag.OriginalPathExists?.ToString() ?? "?"} " +
-                $"indexTool={ix?.Tool ?? "none"} indexHits={ix?.Accepted.ToString() ?? "-"} " +
+                $"indexTool={ix?.Tool ?? IndexedSearchService.ToolNone} indexHits={ix?.Accepted.ToString() ?? "-"} " +
                 $"indexDropped={ix?.DroppedNotExisting.ToString() ?? "-"} " +
                 $"dirRan={diag.DirectorySearchRan} dirSkipped={diag.DirectorySearchSkippedReason ?? "-"} " +
                 $"paths={diag.SearchPaths.Count} dirsVisited={dirsVisited} filesExamined={examined} " +
