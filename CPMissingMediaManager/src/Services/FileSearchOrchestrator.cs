@@ -769,7 +769,7 @@ namespace CPMissingMediaManager.Services
                     // accept only candidates at exactly that size.
                     var sizedCandidates = fileToFind.ExpectedFileSize > 0
                         ? result.Candidates.Where(c => !c.IsCloudOnly && c.FileSize == fileToFind.ExpectedFileSize).ToList()
-                        : (List<FileCandidate>)((Func<List<FileCandidate>>)(() => {
+                        : ((Func<List<FileCandidate>>)(() => {
                             // unknown size: keep every local candidate, computing missing checksums
                             var list = new List<FileCandidate>();
                             foreach (var c in result.Candidates)
