@@ -191,7 +191,7 @@ internal static class LibMpv
     {
         double v = 0;
         // v starts at 0, so a failed read still gives a defined value alongside false.
-        int rc = mpv_get_property(ctx, name, MPV_FORMAT_DOUBLE, (void*)&v);
+        int rc = mpv_get_property(ctx, name, MPV_FORMAT_DOUBLE, &v);
         value = v;
         return rc == MPV_ERROR_SUCCESS;
     }
@@ -199,7 +199,7 @@ internal static class LibMpv
     public static unsafe bool TryGetInt64(nint ctx, string name, out long value)
     {
         long v = 0;
-        int rc = mpv_get_property(ctx, name, MPV_FORMAT_INT64, (void*)&v);
+        int rc = mpv_get_property(ctx, name, MPV_FORMAT_INT64, &v);
         value = v;
         return rc == MPV_ERROR_SUCCESS;
     }
@@ -207,7 +207,7 @@ internal static class LibMpv
     public static unsafe bool TryGetFlag(nint ctx, string name, out bool value)
     {
         int v = 0;
-        int rc = mpv_get_property(ctx, name, MPV_FORMAT_FLAG, (void*)&v);
+        int rc = mpv_get_property(ctx, name, MPV_FORMAT_FLAG, &v);
         value = v != 0;
         return rc == MPV_ERROR_SUCCESS;
     }
