@@ -461,8 +461,7 @@ internal sealed class MpvSlot : IDisposable
                     var prop = Marshal.PtrToStructure<mpv_event_property>(evt.data);
                     if (prop.format != MPV_FORMAT_FLAG || prop.data == IntPtr.Zero) break;
                     // A FLAG value is a C int, 0 or 1.
-                    int v = *(int*)prop.data;
-                    if (v != 0) ReportEof();
+                    if (*(int*)prop.data != 0) ReportEof();
                     break;
                 }
 
