@@ -560,16 +560,16 @@ namespace AudioProcessor
       WriteHeader(writer, cacheFile.Header);
 
       // Calculate actual offsets based on where data will be written
-      int dataStart = (int)fs.Position;
+      int headerEnd = (int)fs.Position;
       // Bytes of zero padding between the end of the written header and HiResOffset. If the header
       // writes fewer than 256 bytes, the padding makes hi-res data start exactly at the offset the
       // reader seeks to.
-      int hiResOffset = (int)cacheFile.Header.HiResOffset - dataStart;
+      int paddingLength = (int)cacheFile.Header.HiResOffset - headerEnd;
 
       // Write padding if needed
-      if (hiResOffset > 0)
+      if (paddingLength > 0)
       {
-        writer.Write(new byte[hiResOffset]);
+        writer.Write(new byte[paddingLength]);
       }
 
       // Write audio data
