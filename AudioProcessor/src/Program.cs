@@ -651,9 +651,9 @@ namespace AudioProcessor
       {
         // Reports the share of the 0.1 to 0.9 range done once this channel finishes. Example: with
         // 4 channels, channel index 0 reports 0.3 and the last reports 0.9.
-        float progressBase = 0.1f + 0.8f * (ch + 1) / channelCount;
+        float channelProgress = 0.1f + 0.8f * (ch + 1) / channelCount;
         string channelName = WAVFileReader.GetChannelName(ch, channelCount);
-        progressHandler?.Invoke(progressBase, $"Processing {channelName}");
+        progressHandler?.Invoke(channelProgress, $"Processing {channelName}");
         Console.Error.WriteLine($"Processing channel {ch + 1}/{channelCount}: {channelName}");
 
         // The same processor instance handles every channel in turn.
