@@ -42,7 +42,7 @@ public static class TextRules
         string trimmed = text.Trim();
         int numericPrefixLength = 0;
 
-        var digitSet = new HashSet<char> { '·', '•', '◦' };
+        var bulletMarks = new HashSet<char> { '·', '•', '◦' };
         bool hasDigits = false;
 
         foreach (char ch in trimmed)
@@ -57,7 +57,7 @@ public static class TextRules
                 numericPrefixLength++;
                 break;
             }
-            else if (digitSet.Contains(ch))
+            else if (bulletMarks.Contains(ch))
             {
                 numericPrefixLength++;
             }
