@@ -15,10 +15,10 @@ public static class Sampler
         var master = ctx.Master;
         var uniquePropertyNames = ctx.UniquePropertyNames;
 
-        var ticksString = time.Seconds.ToString(CultureInfo.InvariantCulture);
+        var secondsString = time.Seconds.ToString(CultureInfo.InvariantCulture);
         // The unique-only and full reads hold different property lists, so they must not share a
         // cache entry.
-        var cacheKey = uniqueOnly ? $"{master.CuePointTypeName}_{ticksString}_unique" : $"{master.CuePointTypeName}_{ticksString}";
+        var cacheKey = uniqueOnly ? $"{master.CuePointTypeName}_{secondsString}_unique" : $"{master.CuePointTypeName}_{secondsString}";
 
         var cached = ctx.Cache.Get(cacheKey);
         if (cached != null)
