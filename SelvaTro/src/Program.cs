@@ -72,7 +72,7 @@ public static class Program
         Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new System.Text.UTF8Encoding(false))
             { AutoFlush = true });
 
-        var startTime = Stopwatch.StartNew();
+        var totalStopwatch = Stopwatch.StartNew();
 
         // The video, output and config paths are required; maxDuration and startTime are optional
         // positional arguments.
@@ -161,7 +161,7 @@ public static class Program
             return 3;
 
         // Record total time
-        var totalSeconds = (long)startTime.Elapsed.TotalSeconds;
+        var totalSeconds = (long)totalStopwatch.Elapsed.TotalSeconds;
         var minutes = totalSeconds / 60;
         var seconds = totalSeconds % 60;
         Host.Print($"Total processing completed in {minutes}m {seconds}s");

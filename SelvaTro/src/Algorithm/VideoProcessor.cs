@@ -221,7 +221,7 @@ public static class VideoProcessor
                 }
             });
 
-            var startTimestamp = System.Diagnostics.Stopwatch.StartNew();
+            var processingStopwatch = System.Diagnostics.Stopwatch.StartNew();
             Host.Print("Starting hierarchical sampling with coarse=" + Host.SwiftDouble(samplingConfig.CoarseIntervalSeconds) + "s (fast scan + binary search)");
 
             // Each parallel master opens its own frame source and OCR instance. The OCR cache and
@@ -288,7 +288,7 @@ public static class VideoProcessor
             state.StopProgress();
             progressReportingTask.Wait();
 
-            double totalProcessingTime = startTimestamp.Elapsed.TotalSeconds;
+            double totalProcessingTime = processingStopwatch.Elapsed.TotalSeconds;
             Host.Print("\nPerformance Summary:");
             Host.Print("Total processing time: " + Host.F(totalProcessingTime, 2) + "s");
             Host.Print($"Coarse samples: {state.FramesProcessed}");
