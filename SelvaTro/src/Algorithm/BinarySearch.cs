@@ -51,14 +51,13 @@ public static class BinarySearch
         }
 
         // --- Forward scan to find actual first frame ---
-        var localLeft = left;
         OcrFrameResult? finalFrame = null;
         // The forward scan runs five frames past the right bound to absorb rounding of the
         // bisection midpoints.
         var window = Time600.FromSeconds(5.0 / frameRate);
 
         var scanEnd = right + window;
-        var cur = localLeft;
+        var cur = left;
 
         while (cur <= scanEnd)
         {

@@ -33,7 +33,6 @@ public static class MasterProcessor
 
         var timeInterval = Time600.FromSeconds(ctx.SamplingConfig.CoarseIntervalSeconds);
         var currentTime = startTime + timeInterval;
-        var lastKnownGoodTime = startTime;
 
         while (currentTime <= endTime)
         {
