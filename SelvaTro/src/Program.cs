@@ -158,7 +158,7 @@ public static class Program
         Host.Print("Generating XML output...");
         // Exit code 3 marks an XML write failure.
         if (!ResultsWriter.GenerateXMLOutput(configData.Masters, outputPath))
-            return 3;
+            return (int)ProcessingError.OutputWriteFailed;
 
         // Record total time
         var totalSeconds = (long)totalStopwatch.Elapsed.TotalSeconds;
