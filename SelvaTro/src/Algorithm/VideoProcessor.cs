@@ -28,7 +28,7 @@ public static class VideoProcessor
     /// A single decoder hiccup must not abort the whole process: escalation is
     /// strict -> relaxed -> nearest keyframe.
     /// </summary>
-    private static FrameData DecodeProbeFrame(IFrameSource frames, SelvaTro.Algorithm.Time600 time)
+    private static FrameData DecodeProbeFrame(IFrameSource frames, Time600 time)
     {
         foreach (FetchMode mode in new[] { FetchMode.Strict, FetchMode.Relaxed, FetchMode.NearestKeyframe })
         {
