@@ -207,12 +207,12 @@ internal class Program
       if (args.OutputJSON)
       {
         // Detect resolution
-        AudioProcessor.Models.Resolution targetResolution = args.RenderResolution.ToLowerInvariant() switch
+        Resolution targetResolution = args.RenderResolution.ToLowerInvariant() switch
         {
-          "hires" or "hi" or "high" => AudioProcessor.Models.Resolution.HiRes,
-          "midres" or "medium" or "mid" => AudioProcessor.Models.Resolution.MidRes,
-          "lowres" or "low" => AudioProcessor.Models.Resolution.LowRes,
-          _ => AudioProcessor.Models.Resolution.HiRes
+          "hires" or "hi" or "high" => Resolution.HiRes,
+          "midres" or "medium" or "mid" => Resolution.MidRes,
+          "lowres" or "low" => Resolution.LowRes,
+          _ => Resolution.HiRes
         };
 
         // Output RMS data as JSON
