@@ -6,8 +6,9 @@ FFMPEG_PREFIX=/opt/ffmpeg-7.1
 export DEBIAN_FRONTEND=noninteractive
 SUDO=""; [ "$(id -u)" -eq 0 ] || SUDO=sudo
 
-# libharfbuzz-dev: FFmpeg 7.1's drawtext filter needs it beside freetype.
-PKGS="build-essential pkg-config libx264-dev libmp3lame-dev libfreetype-dev libharfbuzz-dev fonts-dejavu-core
+# libharfbuzz-dev: FFmpeg 7.1's drawtext filter needs it beside freetype. nasm: FFmpeg's x86
+# assembly; without it the scaler's inline MMXEXT path garbles enlarged or shrunk pictures.
+PKGS="build-essential pkg-config nasm libx264-dev libmp3lame-dev libfreetype-dev libharfbuzz-dev fonts-dejavu-core
 libltc-dev libmpv2 tesseract-ocr tesseract-ocr-eng dpkg-dev xz-utils"
 missing=""
 for p in $PKGS; do
@@ -21,7 +22,7 @@ fi
 ffmpeg_ready() {
   local out
   out=$("$FFMPEG_PREFIX/bin/ffmpeg" -hide_banner -version 2>/dev/null) || return 1
-  [[ "$out" == "ffmpeg version 7.1"* ]] || return 1
+  [[ "$out" == "ffmpeg version 7.1"* && "$out" != *--disable-x86asm* ]] || return 1
   out=$("$FFMPEG_PREFIX/bin/ffmpeg" -hide_banner -encoders 2>/dev/null)
   [[ "$out" == *libx264* && "$out" == *libmp3lame* ]] || return 1
   out=$("$FFMPEG_PREFIX/bin/ffmpeg" -hide_banner -filters 2>/dev/null)
@@ -40,8 +41,7 @@ if ! ffmpeg_ready; then
   mkdir -p "$work/src" && tar -xf "$orig" -C "$work/src" --strip-components=1
   cd "$work/src"
   ./configure --prefix="$FFMPEG_PREFIX" --enable-shared --disable-static --disable-doc --enable-gpl \
-    --enable-libx264 --enable-libmp3lame --enable-libfreetype --enable-libharfbuzz --enable-rpath \
-    --disable-x86asm >/dev/null
+    --enable-libx264 --enable-libmp3lame --enable-libfreetype --enable-libharfbuzz --enable-rpath >/dev/null
   make -j"$(nproc)" >/dev/null 2>&1
   $SUDO make install >/dev/null
   cd / && rm -rf "$work"

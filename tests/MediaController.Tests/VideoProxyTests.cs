@@ -31,6 +31,21 @@ public class VideoProxyTests
         Assert.Equal(width, video.GetProperty("width").GetInt32());
         Assert.Equal(height, video.GetProperty("height").GetInt32());
         Assert.Equal(MediaFixture.ClipSeconds, double.Parse(probe.GetProperty("format").GetProperty("duration").GetString()!), 1);
+        // The picture: the proxy's luma at 2 s against the source's, scaled on ffmpeg's plain C path.
+        var proxyLuma = LumaAt2s(Path.Combine(output, "output_proxy.mp4"), width, height);
+        var sourceLuma = LumaAt2s(_media.HdClip, width, height);
+        var difference = proxyLuma.Zip(sourceLuma, (a, b) => Math.Abs(a - b)).Average();
+        Assert.True(difference < 3, $"mean luma difference {difference:F1}");
+    }
+
+    /// <summary>The luma plane of a video's frame at 2 s, scaled to width x height with -cpuflags 0.</summary>
+    private byte[] LumaAt2s(string video, int width, int height)
+    {
+        var frame = Path.Combine(_media.NewFolder("luma"), "frame.yuv");
+        var (exitCode, log) = MediaFixture.Run(Path.Combine(MediaFixture.FFmpegBin, "ffmpeg"), "-v", "error", "-cpuflags", "0",
+            "-ss", "2", "-i", video, "-frames:v", "1", "-vf", $"scale={width}:{height}", "-pix_fmt", "yuv420p", "-f", "rawvideo", frame);
+        Assert.True(exitCode == 0, log);
+        return File.ReadAllBytes(frame)[..(width * height)];
     }
 
     [Fact]
